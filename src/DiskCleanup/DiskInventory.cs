@@ -1,0 +1,199 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.Json;
+using Resources;
+
+namespace DiskCleanup
+{
+    /// <summary>
+    /// Builds the disk list shown to the user: one entry per physical disk, with its lettered
+    /// volumes grouped under it and the system disk first.
+    /// </summary>
+    public static class DiskInventory
+    {
+        // Un seul lancement : disques (MediaType, BusType, santé), partitions
+        // avec lettre, et fiabilité (température, usure %, heures) — toutes
+        // les données nécessaires à l'affichage, assemblées via DeviceId.
+        private const string DiskScript = """
+
+$ErrorActionPreference = 'SilentlyContinue'
+$pd = @(Get-PhysicalDisk)
+$d = @($pd | ForEach-Object { [pscustomobject]@{ Id = "$($_.DeviceId)"; Name = "$($_.FriendlyName)"; Media = "$($_.MediaType)"; Bus = "$($_.BusType)"; Health = "$($_.HealthStatus)"; Size = [int64]$_.Size } })
+$p = @(Get-Partition | Where-Object { $_.DriveLetter } | ForEach-Object { [pscustomobject]@{ Disk = "$($_.DiskNumber)"; Letter = "$($_.DriveLetter)" } })
+$r = @($pd | ForEach-Object { $c = $_ | Get-StorageReliabilityCounter; if ($c) { [pscustomobject]@{ Id = "$($_.DeviceId)"; Temp = $c.Temperature; Wear = $c.Wear; Hours = $c.PowerOnHours } } })
+ConvertTo-Json -Compress -Depth 4 -InputObject @{ disks = $d; parts = $p; rel = $r }
+
+""";
+
+        public static List<CleanupPlan> GetDiskRecords()
+        {
+            var disks = new List<CleanupPlan>();
+            var diskNumberById = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+            CleanupPlan linkedVirtualDisk;
+            string systemRoot;
+
+            try
+            {
+                // The script is turned into UTF-16LE bytes before Base64, so its quotes and line
+                // breaks need no escaping on the command line.
+                var psi = new ProcessStartInfo(
+                    StringTable.GetString23(),
+                    StringTable.GetString24() +
+                    Convert.ToBase64String(Encoding.Unicode.GetBytes(StringTable.GetString25())))
+                {
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true,
+                    UseShellExecute = false,
+                    CreateNoWindow = true,
+                    StandardOutputEncoding = Encoding.UTF8
+                };
+
+                using var process = Process.Start(psi)!;
+                // Standard output is read to the end before waiting. Waiting first could block if
+                // the process fills the output pipe.
+                string json = process.StandardOutput.ReadToEnd();
+                process.WaitForExit(20000);
+
+                using var doc = JsonDocument.Parse(json);
+                var root = doc.RootElement;
+
+                // If the JSON is missing or invalid, the catch below is reached with whatever
+                // disks were already added. Volumes are still listed afterwards.
+                foreach (var d in Each(root, StringTable.GetString26()))
+                {
+                    string busType = Str(d, StringTable.GetString28());
+                    string mediaType = Str(d, StringTable.GetString27());
+
+                    var disk = new CleanupPlan();
+                    disk.SetName(Str(d, StringTable.GetString29()));
+                    string health = Str(d, StringTable.GetString30());
+                    // An empty health value gets the table's default text instead.
+                    disk.SetSummary(!string.IsNullOrEmpty(health) ? health : StringTable.GetString21());
+                    disk.SetComment(Str(d, StringTable.GetString31()));
+                    // A missing or non-integer size gives a sort key of 0.
+                    disk.SetSortKey(d.TryGetProperty(StringTable.GetString32(), out var sz) && sz.TryGetInt64(out var n) ? n : 0L);
+                    disk.SetCategory(busType.Equals(StringTable.GetString33(), StringComparison.OrdinalIgnoreCase) ? StringTable.GetString39()
+                        : busType.Equals(StringTable.GetString34(), StringComparison.OrdinalIgnoreCase) ? StringTable.GetString38()
+                        : mediaType.Equals(StringTable.GetString35(), StringComparison.OrdinalIgnoreCase) ? StringTable.GetString35()
+                        : mediaType.Equals(StringTable.GetString36(), StringComparison.OrdinalIgnoreCase) ? StringTable.GetString37()
+                        : StringTable.GetString22());
+                    disks.Add(disk);
+                }
+
+                foreach (var p in Each(root, StringTable.GetString40()))
+                {
+                    diskNumberById[Str(p, StringTable.GetString41())] = Str(p, StringTable.GetString42());
+                }
+
+                foreach (var rel in Each(root, StringTable.GetString43()))
+                {
+                    var disk = disks.FirstOrDefault(x => x.GetName() == Str(rel, StringTable.GetString29()));
+                    if (disk is null) continue;
+
+                    int? temperature = OptInt(rel, StringTable.GetString44());
+                    disk.SetQuota(temperature > 0 ? temperature : null);
+                    disk.SetLimit(OptInt(rel, StringTable.GetString45()));
+                    disk.SetQuota(rel.TryGetProperty(StringTable.GetString46(), out var h) && h.TryGetInt64(out long hours) && hours > 0 ? hours : (long?)null);
+                }
+            }
+            catch
+            {
+                // PowerShell indisponible : le partitionnement ci-dessous reste valide.
+            }
+
+            linkedVirtualDisk = new CleanupPlan();
+            linkedVirtualDisk.SetName(StringTable.GetString47());
+            linkedVirtualDisk.SetSummary(StringTable.GetString48());
+            linkedVirtualDisk.SetCategory(StringTable.GetString20());
+
+            // For example, a system directory under "C:\" gives "C:". If there is no root, the
+            // table's fallback is used.
+            systemRoot = Path.GetPathRoot(Environment.SystemDirectory)?.TrimEnd('\\') ?? StringTable.GetString49();
+
+            foreach (var drive in DriveInfo.GetDrives())
+            {
+                // A drive can disappear between enumeration and reading its properties. That drive
+                // alone is dropped.
+                try
+                {
+                    // Drives that are not ready are skipped before their properties are read. Only
+                    // fixed and removable drives are kept.
+                    if (!drive.IsReady || (drive.DriveType != DriveType.Fixed && drive.DriveType != DriveType.Removable))
+                        continue;
+
+                    // For example, "D:\" becomes "D".
+                    string root = drive.Name.TrimEnd(new[] { '\\', ':' });
+
+                    var normalizedDisk = new CleanupOptions();
+                    normalizedDisk.SetLabel(root + StringTable.GetString50());
+                    normalizedDisk.SetFolderPath(drive.VolumeLabel);
+                    normalizedDisk.SetFilter(drive.DriveFormat);
+                    normalizedDisk.SetMinimumSize(drive.TotalSize);
+                    normalizedDisk.SetMaximumFiles(drive.AvailableFreeSpace);
+                    normalizedDisk.SetIsActive((root + StringTable.GetString50()).Equals(systemRoot, StringComparison.OrdinalIgnoreCase));
+
+                    var targetContainer = diskNumberById.TryGetValue(root, out string? physicalId)
+                        ? disks.FirstOrDefault(x => x.GetName() == physicalId)
+                        : null;
+
+                    // Volumes with no matching physical disk, including every volume when
+                    // PowerShell failed, go under the catch-all entry.
+                    targetContainer ??= linkedVirtualDisk;
+                    targetContainer.GetOptions().Add(normalizedDisk);
+                }
+                catch
+                {
+                    // Lecteur déconnecté — ignoré.
+                }
+            }
+
+            // The catch-all entry is listed only when it holds at least one volume.
+            if (linkedVirtualDisk.GetOptions().Count > 0)
+            {
+                disks.Add(linkedVirtualDisk);
+            }
+
+            foreach (var disk in disks)
+            {
+                // Volumes are sorted by ordinal comparison of their labels.
+                disk.GetOptions().Sort((x, y) => string.CompareOrdinal(x.GetLabel(), y.GetLabel()));
+            }
+
+            // Disks holding the active (system) volume come first, then the rest by name.
+            return disks
+                .OrderByDescending(x => x.GetOptions().Any(f => f.GetIsActive()))
+                .ThenBy(x => x.GetName())
+                .ToList();
+        }
+
+        /// <summary>
+        /// Yields each element of an array property, or the property itself when it is a single
+        /// object. Yields nothing when the property is absent.
+        /// </summary>
+        private static IEnumerable<JsonElement> Each(JsonElement root, string name)
+        {
+            if (!root.TryGetProperty(name, out var v)) yield break;
+            if (v.ValueKind == JsonValueKind.Array)
+                foreach (var e in v.EnumerateArray()) yield return e;
+            else if (v.ValueKind == JsonValueKind.Object)
+                yield return v;
+        }
+
+        /// <summary>
+        /// An absent or JSON-null property gives the table's default string, never null.
+        /// </summary>
+        private static string Str(JsonElement el, string name) =>
+            el.TryGetProperty(name, out var v) && v.ValueKind != JsonValueKind.Null ? v.ToString() : StringTable.GetString20();
+
+        /// <summary>
+        /// Gives null unless the value is a JSON number that fits in an Int32.
+        /// </summary>
+        private static int? OptInt(JsonElement el, string name) =>
+            el.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out int i) ? i : null;
+    }
+}

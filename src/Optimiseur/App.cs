@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Optimiseur
+{
+    public partial class App : Application
+    {
+    }
+}
