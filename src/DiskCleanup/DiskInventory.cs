@@ -44,7 +44,7 @@ ConvertTo-Json -Compress -Depth 4 -InputObject @{ disks = $d; parts = $p; rel = 
                 var psi = new ProcessStartInfo(
                     StringTable.GetString23(),
                     StringTable.GetString24() +
-                    Convert.ToBase64String(Encoding.Unicode.GetBytes(StringTable.GetString25())))
+                    Convert.ToBase64String(Encoding.Unicode.GetBytes(DiskScript)))
                 {
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,

@@ -7,36 +7,36 @@ using Resources;
 namespace DiskCleanup;
 
 /// <summary>
-/// Key and IsInverted are set only on some settings. The others keep their defaults.
+/// Hint and RequiresAdmin are set only on some settings. The others keep their defaults.
 /// </summary>
 public class PrivacySetting
 {
-    private string key = StringTable.GetString20();
-    private bool isInverted;
+    private string hint = StringTable.GetString20();
+    private bool requiresAdmin;
 
     public required string Title { get; init; }
     public required string Description { get; init; }
     public required Func<bool> IsEnabled { get; init; }
     public required Action<bool> ApplyChange { get; init; }
 
-    public string GetKey()
+    public string GetHint()
     {
-        return key;
+        return hint;
     }
 
-    public void SetKey(string value)
+    public void SetHint(string value)
     {
-        key = value;
+        hint = value;
     }
 
-    public bool GetIsInverted()
+    public bool GetRequiresAdmin()
     {
-        return isInverted;
+        return requiresAdmin;
     }
 
-    public void SetIsInverted(bool value)
+    public void SetRequiresAdmin(bool value)
     {
-        isInverted = value;
+        requiresAdmin = value;
     }
 }
 
@@ -105,18 +105,18 @@ public static class Privacy
 
         // Disabling deletes the value rather than writing 0.
         PrivacySetting tweak6 = new PrivacySetting { Title = StringTable.GetString258(), Description = StringTable.GetString259(), IsEnabled = () => ReadDword(Microsoft.Win32.Registry.CurrentUser, StringTable.GetString486(), StringTable.GetString487()) == 1, ApplyChange = enabled => { if (enabled) WriteDword(Microsoft.Win32.Registry.CurrentUser, StringTable.GetString486(), StringTable.GetString487(), 1); else DeleteValue(Microsoft.Win32.Registry.CurrentUser, StringTable.GetString486(), StringTable.GetString487()); } };
-        tweak6.SetKey(StringTable.GetString260());
+        tweak6.SetHint(StringTable.GetString260());
         tweaks.Add(tweak6);
 
         PrivacySetting tweak7 = new PrivacySetting { Title = StringTable.GetString261(), Description = StringTable.GetString262(), IsEnabled = () => ReadDword(Microsoft.Win32.Registry.CurrentUser, StringTable.GetString488(), StringTable.GetString489()) == 0, ApplyChange = enabled => WriteDword(Microsoft.Win32.Registry.CurrentUser, StringTable.GetString488(), StringTable.GetString489(), enabled ? 0 : 1) };
-        tweak7.SetKey(StringTable.GetString263());
+        tweak7.SetHint(StringTable.GetString263());
         tweaks.Add(tweak7);
 
         // Enabled writes 1 and disabled writes 3. Reads count 0 or 1 as enabled, and a missing
         // value as disabled.
         PrivacySetting tweak8 = new PrivacySetting { Title = StringTable.GetString264(), Description = StringTable.GetString265(), IsEnabled = () => ReadDword(Microsoft.Win32.Registry.LocalMachine, StringTable.GetString490(), StringTable.GetString491()) <= 1, ApplyChange = enabled => WriteDword(Microsoft.Win32.Registry.LocalMachine, StringTable.GetString490(), StringTable.GetString491(), enabled ? 1 : 3) };
-        tweak8.SetKey(StringTable.GetString266());
-        tweak8.SetIsInverted(true);
+        tweak8.SetHint(StringTable.GetString266());
+        tweak8.SetRequiresAdmin(true);
         tweaks.Add(tweak8);
 
         return tweaks;

@@ -318,7 +318,7 @@ public record ProcessInfo
 
 public class SystemMonitor
 {
-    private readonly PerformanceCounterQuery cpuCounter = new PerformanceCounterQuery(StringTable.GetString222());
+    private readonly PerformanceCounterQuery gpuCounter = new PerformanceCounterQuery(StringTable.GetString222());
     private readonly PerformanceCounterQuery temperatureCounter = new PerformanceCounterQuery(StringTable.GetString223());
     private readonly Stopwatch networkStopwatch = new Stopwatch();
     private readonly Dictionary<int, TimeSpan> previousCpuTimes = new Dictionary<int, TimeSpan>();
@@ -370,9 +370,9 @@ public class SystemMonitor
         return displayName;
     }
 
-    public double? GetCpuUsagePercent()
+    public double? GetGpuUsagePercent()
     {
-        var samples = cpuCounter.ReadCounterValues();
+        var samples = gpuCounter.ReadCounterValues();
         if (samples == null) return null;
         if (samples.Count == 0) return 0;
 

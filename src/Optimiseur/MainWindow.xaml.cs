@@ -520,10 +520,10 @@ public partial class MainWindow : Window
     private void MonitorTick()
     {
         _tick++;
-        double? gpu = _monitor.Gpu();
-        var (gpuTempC, gpuMemUsed, gpuMemTotal, fanPercent) = Hardware.ReadGpu();
-        double? cpuTempC = _monitor.CpuTemperature();
-        var (down, up) = _monitor.Network();
+        double? gpu = _monitor.GetGpuUsagePercent();
+        var (gpuTempC, gpuMemUsed, gpuMemTotal, fanPercent) = Hardware.ReadSnapshot();
+        double? cpuTempC = _monitor.GetCpuTemperature();
+        var (down, up) = _monitor.SampleNetworkRate();
 
         Push(_hCpu, _cpuNow);
         Push(_hRam, _ramNow);
@@ -546,7 +546,7 @@ public partial class MainWindow : Window
 
         MGpuBig.Text = gpu == null ? StringTable.GetString171() : $"{Math.Round(gpu.Value)}{StringTable.GetString113()}";
         var gpuBits = new List<string>();
-        if (!string.IsNullOrEmpty(Hardware.GpuName())) gpuBits.Add(Hardware.GpuName());
+        if (!string.IsNullOrEmpty(Hardware.GetGpuName())) gpuBits.Add(Hardware.GetGpuName());
         if (gpuTempC != null) gpuBits.Add($"{gpuTempC}{StringTable.GetString170()}");
         if (gpuMemTotal > 0) gpuBits.Add($"{StringTable.GetString172()}{Format.FormatBytes(gpuMemUsed)}{StringTable.GetString173()}{Format.FormatBytes(gpuMemTotal)}");
         if (fanPercent != null) gpuBits.Add($"{StringTable.GetString174()}{fanPercent}{StringTable.GetString113()}");
@@ -570,11 +570,11 @@ public partial class MainWindow : Window
         // Top processes: less frequently.
         if (_tick % 2 == 0)
         {
-            var procs = _monitor.Processes();
+            var procs = _monitor.GetProcessSamples();
             // Processes below 0.5 % would round to 0, so they get the fixed text instead of a
             // number.
-            FillTop(TopCpu, procs.OrderByDescending(p => p.GetCpu()).Take(6), p => p.GetCpu() >= 0.5 ? $"{Math.Round(p.GetCpu())}{StringTable.GetString113()}" : StringTable.GetString412());
-            FillTop(TopRam, procs.OrderByDescending(p => p.GetRam()).Take(6), p => Format.FormatBytes(p.GetRam()));
+            FillTop(TopCpu, procs.OrderByDescending(p => p.GetCpuPercent()).Take(6), p => p.GetCpuPercent() >= 0.5 ? $"{Math.Round(p.GetCpuPercent())}{StringTable.GetString113()}" : StringTable.GetString412());
+            FillTop(TopRam, procs.OrderByDescending(p => p.GetMemoryBytes()).Take(6), p => Format.FormatBytes(p.GetMemoryBytes()));
         }
 
         MonitorNote.Text = StringTable.GetString183() + (gpuTempC != null ? StringTable.GetString20() : StringTable.GetString184());
@@ -892,11 +892,11 @@ public partial class MainWindow : Window
 
         var parts = new List<string>();
         if (power)
-            parts.Add(report.PlanSwitched() ? StringTable.GetString442() : StringTable.GetString441());
-        if (report.ClosedCount() > 0)
-            parts.Add($"{report.ClosedCount()}{StringTable.GetString157()}{(report.ClosedCount() > 1 ? StringTable.GetString158() : StringTable.GetString20())}{StringTable.GetString443()}{(report.ClosedCount() > 1 ? StringTable.GetString158() : StringTable.GetString20())}{StringTable.GetString130()}{Format.FormatBytes(report.FreedBytes())}{StringTable.GetString444()}");
-        if (report.StillRunning().Count > 0)
-            parts.Add($"{StringTable.GetString445()}{string.Join(StringTable.GetString130(), report.StillRunning())}{StringTable.GetString446()}");
+            parts.Add(report.PlanSwitched ? StringTable.GetString442() : StringTable.GetString441());
+        if (report.ClosedCount > 0)
+            parts.Add($"{report.ClosedCount}{StringTable.GetString157()}{(report.ClosedCount > 1 ? StringTable.GetString158() : StringTable.GetString20())}{StringTable.GetString443()}{(report.ClosedCount > 1 ? StringTable.GetString158() : StringTable.GetString20())}{StringTable.GetString130()}{Format.FormatBytes(report.FreedBytes)}{StringTable.GetString444()}");
+        if (report.StillRunning.Count > 0)
+            parts.Add($"{StringTable.GetString445()}{string.Join(StringTable.GetString130(), report.StillRunning)}{StringTable.GetString446()}");
 
         GameStatus.Text = parts.Count > 0
             ? char.ToUpper(parts[0][0]) + string.Join(StringTable.GetString448(), parts)[1..] + StringTable.GetString449()
@@ -910,13 +910,13 @@ public partial class MainWindow : Window
     private void LoadPrivacy()
     {
         bool admin = Startup.IsAdmin();
-        _privacy = Privacy.List();
+        _privacy = Privacy.CreateTweaks();
         PrivacyList.Children.Clear();
 
         foreach (var setting in _privacy)
         {
             // State is read live for each setting instead of being cached on the row.
-            bool active = Privacy.GetState(setting.Name);
+            bool active = Privacy.TryInvoke(setting.IsEnabled);
             bool editable = !setting.GetRequiresAdmin() || admin;
 
             var label = new TextBlock
@@ -947,7 +947,7 @@ public partial class MainWindow : Window
                 bool want = check.IsChecked == true;
                 try
                 {
-                    item.ApplyState(want);
+                    item.ApplyChange(want);
                     label.Text = want ? StringTable.GetString204() : StringTable.GetString203();
                 }
                 catch
@@ -1011,14 +1011,14 @@ public partial class MainWindow : Window
     {
         // Each setting is queried again, so the count reflects what was actually applied, not what
         // the checkboxes show.
-        int active = _privacy.Count(p => Privacy.GetState(p.Name));
+        int active = _privacy.Count(p => Privacy.TryInvoke(p.IsEnabled));
         PrivacyTitle.Text = active == _privacy.Count
             ? StringTable.GetString208()
             : $"{active}{StringTable.GetString206()}{(active > 1 ? StringTable.GetString158() : StringTable.GetString20())}{StringTable.GetString207()}{(active > 1 ? StringTable.GetString158() : StringTable.GetString20())}{StringTable.GetString160()}{_privacy.Count}";
         PrivacyStatus.Text = admin ? StringTable.GetString210() : StringTable.GetString209();
         // Apply-all is enabled only when at least one inactive setting can be changed with the
         // current rights.
-        PrivacyAllButton.IsEnabled = _privacy.Any(p => !Privacy.GetState(p.Name) && (!p.GetRequiresAdmin() || admin));
+        PrivacyAllButton.IsEnabled = _privacy.Any(p => !Privacy.TryInvoke(p.IsEnabled) && (!p.GetRequiresAdmin() || admin));
     }
 
     private void PrivacyAll_Click(object sender, RoutedEventArgs e)
@@ -1032,7 +1032,7 @@ public partial class MainWindow : Window
         // are ignored. The rebuild then shows which ones took effect.
         foreach (var s in _privacy.Where(p => admin || !p.GetRequiresAdmin()))
         {
-            try { s.ApplyState(true); } catch { }
+            try { s.ApplyChange(true); } catch { }
         }
         LoadPrivacy();
     }
