@@ -21,7 +21,7 @@ public class CleaningTests : IDisposable
     private CleanupRule Rule(bool recurse)
     {
         var rule = new CleanupRule { DisplayName = "t", Description = "t" };
-        rule.SetPathsProvider(() => new[] { root, root.ToUpperInvariant() });
+        rule.SetPathsProvider(() => new[] { root, Path.Combine(root, "missing") });
         rule.SetSearchPattern("*.tmp");
         rule.SetMinimumAge(TimeSpan.FromDays(1));
         rule.SetRecurseSubdirectories(recurse);
