@@ -6,21 +6,21 @@ using Resources;
 namespace DiskCleanup;
 
 /// <summary>
-/// One program that Windows starts at logon. Name is fixed at creation; the enabled flag follows
-/// SetEnabled.
+/// One program that Windows starts at logon. Name and the place of its StartupApproved value are
+/// fixed at creation; the enabled flag follows SetEnabled.
 /// </summary>
 public class StartupItem
 {
     public required string Name { get; init; }
+    public required RegistryKey ApprovedRoot { get; init; }
+    public required string ApprovedKey { get; init; }
+    public required string ApprovedValue { get; init; }
     private string source = StringTable.GetString20();
     private string command = StringTable.GetString20();
     private bool isSystemWide;
     private string impact = StringTable.GetString20();
     private bool isBig;
     private bool isEnabled = true;
-    private RegistryKey approvedRoot = Registry.CurrentUser;
-    private string approvedKey = StringTable.GetString20();
-    private string approvedValue = StringTable.GetString20();
 
     public string GetSource() => source;
     public void SetSource(string value) => source = value;
@@ -34,12 +34,6 @@ public class StartupItem
     public void SetIsBig(bool value) => isBig = value;
     public bool GetIsEnabled() => isEnabled;
     public void SetIsEnabled(bool value) => isEnabled = value;
-    public RegistryKey GetApprovedRoot() => approvedRoot;
-    public void SetApprovedRoot(RegistryKey value) => approvedRoot = value;
-    public string GetApprovedKey() => approvedKey;
-    public void SetApprovedKey(string value) => approvedKey = value;
-    public string GetApprovedValue() => approvedValue;
-    public void SetApprovedValue(string value) => approvedValue = value;
 }
 
 /// <summary>
@@ -107,13 +101,10 @@ public static class Startup
 
     private static StartupItem Create(string name, string command, string source, RegistryKey root, string approvedKey, string approvedValue, bool systemWide)
     {
-        var item = new StartupItem { Name = name };
+        var item = new StartupItem { Name = name, ApprovedRoot = root, ApprovedKey = approvedKey, ApprovedValue = approvedValue };
         item.SetCommand(command);
         item.SetSource(source);
         item.SetIsSystemWide(systemWide);
-        item.SetApprovedRoot(root);
-        item.SetApprovedKey(approvedKey);
-        item.SetApprovedValue(approvedValue);
         var (impact, big) = RateImpact(command);
         item.SetImpact(impact);
         item.SetIsBig(big);
@@ -171,8 +162,8 @@ public static class Startup
             var data = new byte[12];
             data[0] = enabled ? (byte)2 : (byte)3;
             if (!enabled) BitConverter.GetBytes(DateTime.UtcNow.ToFileTimeUtc()).CopyTo(data, 4);
-            using RegistryKey key = item.GetApprovedRoot().CreateSubKey(item.GetApprovedKey(), true);
-            key.SetValue(item.GetApprovedValue(), data, RegistryValueKind.Binary);
+            using RegistryKey key = item.ApprovedRoot.CreateSubKey(item.ApprovedKey, true);
+            key.SetValue(item.ApprovedValue, data, RegistryValueKind.Binary);
             item.SetIsEnabled(enabled);
             return true;
         }
