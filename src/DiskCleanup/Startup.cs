@@ -147,8 +147,9 @@ public static class Startup
         }
         catch { return (StringTable.GetString308(), false); }
 
-        string prefix = size >= 50L * 1024 * 1024 ? StringTable.GetString305() : size >= 5L * 1024 * 1024 ? StringTable.GetString306() : StringTable.GetString307();
-        return (prefix + Format.FormatBytes(size), size >= 50L * 1024 * 1024);
+        bool big = size >= 50L * 1024 * 1024;
+        string prefix = big ? StringTable.GetString305() : size >= 5L * 1024 * 1024 ? StringTable.GetString306() : StringTable.GetString307();
+        return (prefix + Format.FormatBytes(size), big);
     }
 
     /// <summary>
