@@ -13,6 +13,7 @@ public static class Format
 {
     public static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
     private static readonly CultureInfo French = CultureInfo.GetCultureInfo(StringTable.GetString281());
+    private static readonly string[] units = { StringTable.GetString283(), StringTable.GetString285(), StringTable.GetString286(), StringTable.GetString287(), StringTable.GetString288() };
     private static long previousIdle;
     private static long previousTotal;
 
@@ -108,7 +109,6 @@ public static class Format
     /// </summary>
     public static string FormatBytes(double bytes)
     {
-        string[] units = { StringTable.GetString283(), StringTable.GetString285(), StringTable.GetString286(), StringTable.GetString287(), StringTable.GetString288() };
         int unit = 0;
         while (Math.Abs(bytes) >= 1024 && unit < units.Length - 1)
         {
