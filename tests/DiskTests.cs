@@ -45,7 +45,7 @@ public class DiskTests : IDisposable
               {"Id":"3","Name":"WD","Media":"HDD","Bus":"SATA","Health":"Unhealthy","Size":2000},
               {"Id":"4","Name":"","Media":"Unspecified","Bus":"RAID"}],
              "parts":{"Disk":"0","Letter":"/"},
-             "rel":[{"Id":"0","Temp":41,"Wear":3,"Hours":1234},{"Id":"3","Temp":0,"Wear":"x","Hours":0},{"Id":"9","Temp":50}]}
+             "rel":[{"Id":"2","Temp":38,"Hours":null},{"Id":"0","Temp":41,"Wear":3,"Hours":1234},{"Id":"3","Temp":0,"Wear":"x","Hours":0},{"Id":"9","Temp":50}]}
             """);
 
         string[] args = File.ReadAllLines(Path.Combine(dir, "args"));

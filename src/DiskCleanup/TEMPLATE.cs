@@ -446,11 +446,7 @@ public class CleanupPlan
     public long GetSortKey()                   => _SortKey;
     public void SetSortKey(long value)         => _SortKey = value;
     public int? GetThreshold()                 => _Threshold;
-    /// <summary>
-    /// This overload takes an int and writes the threshold, while the long overload below writes
-    /// the quota; which one runs depends on the argument type.
-    /// </summary>
-    public void SetQuota(int? value)           => _Threshold = value;
+    public void SetThreshold(int? value)       => _Threshold = value;
     public int? GetLimit()                     => _Limit;
     public void SetLimit(int? value)           => _Limit = value;
     public long? GetQuota()                    => _Quota;

@@ -320,7 +320,8 @@ public partial class MainWindow : Window
                     freed += r.GetBytesFreed();
                     errors += r.GetFailures();
                 }
-                catch { }
+                // A rule that throws counts all its measured files as failures, not as a success.
+                catch { errors += cat.GetItemCount(); }
             }
             // Every category is measured again, not only the cleaned ones, so the rebuilt list
             // shows real remaining sizes. A failed measurement keeps the rule's previous numbers.
