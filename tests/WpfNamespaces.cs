@@ -1,4 +1,4 @@
-// TEMPLATE.cs names these WPF namespaces without using them; the WPF runtime is not on Linux,
+// CleanupService.cs names these WPF namespaces without using them; the WPF runtime is not on Linux,
 // so they are declared empty here to let the services compile on their own.
 namespace System.Windows { }
 namespace System.Windows.Controls { }
