@@ -317,14 +317,14 @@ public static partial class CleanupService
         {
             // The paths provider is invoked again here, so a provider that returns different paths
             // on each call may clean folders other than those whose files were deleted.
-            foreach (var rootOuMissât in t.GetPathsProvider().Invoke())
+            foreach (var root in t.GetPathsProvider().Invoke())
             {
-                if (System.IO.Directory.Exists(rootOuMissât))
+                if (System.IO.Directory.Exists(root))
                 {
                     try
                     {
                         var dirs = System.IO.Directory
-                            .EnumerateDirectories(rootOuMissât, StringTable.GetString1(), new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint })
+                            .EnumerateDirectories(root, StringTable.GetString1(), new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint })
                             .OrderByDescending(d => d.Length); // éléments terminaux en premier
                         foreach (var d in dirs.ToList())
                         {

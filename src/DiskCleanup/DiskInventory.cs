@@ -98,7 +98,7 @@ ConvertTo-Json -Compress -Depth 4 -InputObject @{ disks = $d; parts = $p; rel = 
                     int? temperature = OptInt(rel, StringTable.GetString44());
                     disk.SetThreshold(temperature > 0 ? temperature : null);
                     disk.SetLimit(OptInt(rel, StringTable.GetString45()));
-                    disk.SetQuota(rel.TryGetProperty(StringTable.GetString46(), out var h) && h.ValueKind == JsonValueKind.Number && h.TryGetInt64(out long hours) && hours > 0 ? hours : (long?)null);
+                    disk.SetQuota(rel.TryGetProperty(StringTable.GetString46(), out var h) && h.ValueKind == JsonValueKind.Number && h.TryGetInt64(out long hours) && hours > 0 ? hours : null);
                 }
             }
             catch

@@ -300,7 +300,7 @@ public record ProcessInfo
     protected virtual bool PrintMembers(StringBuilder builder)
     {
         builder.Append(StringTable.GetString218());
-        builder.Append((object)GetName());
+        builder.Append(GetName());
         builder.Append(StringTable.GetString219());
         builder.Append(GetCpuPercent().ToString());
         builder.Append(StringTable.GetString220());

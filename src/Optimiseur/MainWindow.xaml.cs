@@ -727,7 +727,7 @@ public partial class MainWindow : Window
             if (disk.GetThreshold() != null) sub.Add($"{disk.GetThreshold()}{StringTable.GetString170()}");
             if (disk.GetLimit() != null && disk.GetCategory().StartsWith(StringTable.GetString35())) sub.Add($"{StringTable.GetString467()}{disk.GetLimit()}{StringTable.GetString113()}");
             // The quota is counted in hours and rendered with the uptime formatter.
-            if (disk.GetQuota() != null) sub.Add($"{Format.FormatUptime(TimeSpan.FromHours((double)disk.GetQuota().Value))}{StringTable.GetString468()}");
+            if (disk.GetQuota() != null) sub.Add($"{Format.FormatUptime(TimeSpan.FromHours(disk.GetQuota().Value))}{StringTable.GetString468()}");
             if (sub.Count > 0) heads.Children.Add(new TextBlock { Text = string.Join(StringTable.GetString151(), sub), Style = (Style)FindResource(StringTable.GetString143()), Margin = new Thickness(0, 2, 0, 0) });
             header.Children.Add(heads);
 
