@@ -31,7 +31,7 @@ public class DiskTests : IDisposable
     private Dictionary<string, CleanupPlan> Scan(string json)
     {
         File.WriteAllText(Path.Combine(dir, "out.json"), json);
-        return DiskInventory.GetDiskRecords().ToDictionary(d => d.GetName());
+        return DiskInventory.GetDiskRecords().ToDictionary(d => d.GetId());
     }
 
     [Fact]
@@ -54,12 +54,12 @@ public class DiskTests : IDisposable
 
         Assert.Equal(
             new[] { ("Samsung 980", "SSD NVMe", "Healthy", 1000204886016L), ("Clé", "Disque USB", "Warning", 0), ("Crucial", "SSD", "", 500), ("WD", "Disque dur", "Unhealthy", 2000), ("Disque sans nom", "Type inconnu", "", 0) },
-            new[] { "0", "1", "2", "3", "4" }.Select(id => (disks[id].GetSummary(), disks[id].GetCategory(), disks[id].GetComment(), disks[id].GetSortKey())));
+            new[] { "0", "1", "2", "3", "4" }.Select(id => (disks[id].GetFriendlyName(), disks[id].GetCategory(), disks[id].GetHealth(), disks[id].GetSize())));
 
-        Assert.Equal((41, 3, 1234L), (disks["0"].GetThreshold(), disks["0"].GetLimit(), disks["0"].GetQuota()));
-        Assert.Equal((null, null, null), (disks["3"].GetThreshold(), disks["3"].GetLimit(), disks["3"].GetQuota()));
-        Assert.Contains(disks["0"].GetOptions(), v => v.GetLabel() == "/:" && v.GetMinimumSize() > 0);
-        Assert.Empty(disks["1"].GetOptions());
+        Assert.Equal((41, 3, 1234L), (disks["0"].GetTemperature(), disks["0"].GetWear(), disks["0"].GetPowerOnHours()));
+        Assert.Equal((null, null, null), (disks["3"].GetTemperature(), disks["3"].GetWear(), disks["3"].GetPowerOnHours()));
+        Assert.Contains(disks["0"].GetVolumes(), v => v.GetDriveLetter() == "/:" && v.GetTotalSize() > 0);
+        Assert.Empty(disks["1"].GetVolumes());
     }
 
     [Theory]
@@ -69,6 +69,6 @@ public class DiskTests : IDisposable
     {
         var disks = Scan(json);
         Assert.Equal(new[] { StringTable.GetString47() }, disks.Keys);
-        Assert.NotEmpty(disks[StringTable.GetString47()].GetOptions());
+        Assert.NotEmpty(disks[StringTable.GetString47()].GetVolumes());
     }
 }

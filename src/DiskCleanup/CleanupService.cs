@@ -402,55 +402,55 @@ public static partial class CleanupService
 
 public class CleanupOptions
 {
-    private string _Label      = StringTable.GetString20();
-    private string _FolderPath = StringTable.GetString20();
-    private string _Filter     = StringTable.GetString20();
-    private long   _MinimumSize;
-    private long   _MaximumFiles;
-    private bool   _IsActive;
+    private string _DriveLetter  = StringTable.GetString20();
+    private string _VolumeLabel  = StringTable.GetString20();
+    private string _FileSystem   = StringTable.GetString20();
+    private long   _TotalSize;
+    private long   _FreeSpace;
+    private bool   _IsSystem;
 
-    public string GetLabel()                   => _Label;
-    public void SetLabel(string value)         => _Label = value;
-    public string GetFolderPath()              => _FolderPath;
-    public void SetFolderPath(string value)    => _FolderPath = value;
-    public string GetFilter()                  => _Filter;
-    public void SetFilter(string value)        => _Filter = value;
-    public long GetMinimumSize()               => _MinimumSize;
-    public void SetMinimumSize(long value)     => _MinimumSize = value;
-    public long GetMaximumFiles()              => _MaximumFiles;
-    public void SetMaximumFiles(long value)    => _MaximumFiles = value;
-    public bool GetIsActive()                  => _IsActive;
-    public void SetIsActive(bool value)        => _IsActive = value;
+    public string GetDriveLetter()             => _DriveLetter;
+    public void SetDriveLetter(string value)   => _DriveLetter = value;
+    public string GetVolumeLabel()             => _VolumeLabel;
+    public void SetVolumeLabel(string value)   => _VolumeLabel = value;
+    public string GetFileSystem()              => _FileSystem;
+    public void SetFileSystem(string value)    => _FileSystem = value;
+    public long GetTotalSize()                 => _TotalSize;
+    public void SetTotalSize(long value)       => _TotalSize = value;
+    public long GetFreeSpace()                 => _FreeSpace;
+    public void SetFreeSpace(long value)       => _FreeSpace = value;
+    public bool GetIsSystem()                  => _IsSystem;
+    public void SetIsSystem(bool value)        => _IsSystem = value;
 }
 
 public class CleanupPlan
 {
-    private string _Name     = StringTable.GetString20();
-    private string _Summary  = StringTable.GetString21();
-    private string _Category = StringTable.GetString22();
-    private string _Comment  = StringTable.GetString20();
-    private long   _SortKey;
-    private int?   _Threshold;
-    private int?   _Limit;
-    private long?  _Quota;
-    private readonly List<CleanupOptions> _Options = new List<CleanupOptions>();
+    private string _Id           = StringTable.GetString20();
+    private string _FriendlyName = StringTable.GetString21();
+    private string _Category     = StringTable.GetString22();
+    private string _Health       = StringTable.GetString20();
+    private long   _Size;
+    private int?   _Temperature;
+    private int?   _Wear;
+    private long?  _PowerOnHours;
+    private readonly List<CleanupOptions> _Volumes = new List<CleanupOptions>();
 
-    public string GetName()                    => _Name;
-    public void SetName(string value)          => _Name = value;
-    public string GetSummary()                 => _Summary;
-    public void SetSummary(string value)       => _Summary = value;
+    public string GetId()                      => _Id;
+    public void SetId(string value)            => _Id = value;
+    public string GetFriendlyName()            => _FriendlyName;
+    public void SetFriendlyName(string value)  => _FriendlyName = value;
     public string GetCategory()                => _Category;
     public void SetCategory(string value)      => _Category = value;
-    public string GetComment()                 => _Comment;
-    public void SetComment(string value)       => _Comment = value;
-    public long GetSortKey()                   => _SortKey;
-    public void SetSortKey(long value)         => _SortKey = value;
-    public int? GetThreshold()                 => _Threshold;
-    public void SetThreshold(int? value)       => _Threshold = value;
-    public int? GetLimit()                     => _Limit;
-    public void SetLimit(int? value)           => _Limit = value;
-    public long? GetQuota()                    => _Quota;
-    public void SetQuota(long? value)          => _Quota = value;
-    public List<CleanupOptions> GetOptions()   => _Options;
+    public string GetHealth()                  => _Health;
+    public void SetHealth(string value)        => _Health = value;
+    public long GetSize()                      => _Size;
+    public void SetSize(long value)            => _Size = value;
+    public int? GetTemperature()               => _Temperature;
+    public void SetTemperature(int? value)     => _Temperature = value;
+    public int? GetWear()                      => _Wear;
+    public void SetWear(int? value)            => _Wear = value;
+    public long? GetPowerOnHours()             => _PowerOnHours;
+    public void SetPowerOnHours(long? value)   => _PowerOnHours = value;
+    public List<CleanupOptions> GetVolumes()   => _Volumes;
 }
 }

@@ -32,9 +32,9 @@ ConvertTo-Json -Compress -Depth 4 -InputObject @{ disks = $d; parts = $p; rel = 
         public static List<CleanupPlan> GetDiskRecords()
         {
             var disks = new List<CleanupPlan>();
-            var diskNumberById = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var diskNumberByLetter = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-            CleanupPlan linkedVirtualDisk;
+            CleanupPlan otherVolumes;
             string systemRoot;
 
             try
@@ -70,13 +70,13 @@ ConvertTo-Json -Compress -Depth 4 -InputObject @{ disks = $d; parts = $p; rel = 
                     string mediaType = Str(d, StringTable.GetString27());
 
                     var disk = new CleanupPlan();
-                    disk.SetName(Str(d, StringTable.GetString29()));
-                    string health = Str(d, StringTable.GetString30());
-                    // An empty health value gets the table's default text instead.
-                    disk.SetSummary(!string.IsNullOrEmpty(health) ? health : StringTable.GetString21());
-                    disk.SetComment(Str(d, StringTable.GetString31()));
-                    // A missing or non-integer size gives a sort key of 0.
-                    disk.SetSortKey(d.TryGetProperty(StringTable.GetString32(), out var sz) && sz.TryGetInt64(out var n) ? n : 0L);
+                    disk.SetId(Str(d, StringTable.GetString29()));
+                    string friendlyName = Str(d, StringTable.GetString30());
+                    // An empty name gets the table's default text instead.
+                    disk.SetFriendlyName(!string.IsNullOrEmpty(friendlyName) ? friendlyName : StringTable.GetString21());
+                    disk.SetHealth(Str(d, StringTable.GetString31()));
+                    // A missing or non-integer size gives a size of 0.
+                    disk.SetSize(d.TryGetProperty(StringTable.GetString32(), out var sz) && sz.TryGetInt64(out var n) ? n : 0L);
                     disk.SetCategory(busType.Equals(StringTable.GetString33(), StringComparison.OrdinalIgnoreCase) ? StringTable.GetString39()
                         : busType.Equals(StringTable.GetString34(), StringComparison.OrdinalIgnoreCase) ? StringTable.GetString38()
                         : mediaType.Equals(StringTable.GetString35(), StringComparison.OrdinalIgnoreCase) ? StringTable.GetString35()
@@ -87,18 +87,18 @@ ConvertTo-Json -Compress -Depth 4 -InputObject @{ disks = $d; parts = $p; rel = 
 
                 foreach (var p in Each(root, StringTable.GetString40()))
                 {
-                    diskNumberById[Str(p, StringTable.GetString41())] = Str(p, StringTable.GetString42());
+                    diskNumberByLetter[Str(p, StringTable.GetString41())] = Str(p, StringTable.GetString42());
                 }
 
                 foreach (var rel in Each(root, StringTable.GetString43()))
                 {
-                    var disk = disks.FirstOrDefault(x => x.GetName() == Str(rel, StringTable.GetString29()));
+                    var disk = disks.FirstOrDefault(x => x.GetId() == Str(rel, StringTable.GetString29()));
                     if (disk is null) continue;
 
                     int? temperature = OptInt(rel, StringTable.GetString44());
-                    disk.SetThreshold(temperature > 0 ? temperature : null);
-                    disk.SetLimit(OptInt(rel, StringTable.GetString45()));
-                    disk.SetQuota(rel.TryGetProperty(StringTable.GetString46(), out var h) && h.ValueKind == JsonValueKind.Number && h.TryGetInt64(out long hours) && hours > 0 ? hours : null);
+                    disk.SetTemperature(temperature > 0 ? temperature : null);
+                    disk.SetWear(OptInt(rel, StringTable.GetString45()));
+                    disk.SetPowerOnHours(rel.TryGetProperty(StringTable.GetString46(), out var h) && h.ValueKind == JsonValueKind.Number && h.TryGetInt64(out long hours) && hours > 0 ? hours : null);
                 }
             }
             catch
@@ -106,10 +106,10 @@ ConvertTo-Json -Compress -Depth 4 -InputObject @{ disks = $d; parts = $p; rel = 
                 // PowerShell indisponible : le partitionnement ci-dessous reste valide.
             }
 
-            linkedVirtualDisk = new CleanupPlan();
-            linkedVirtualDisk.SetName(StringTable.GetString47());
-            linkedVirtualDisk.SetSummary(StringTable.GetString48());
-            linkedVirtualDisk.SetCategory(StringTable.GetString20());
+            otherVolumes = new CleanupPlan();
+            otherVolumes.SetId(StringTable.GetString47());
+            otherVolumes.SetFriendlyName(StringTable.GetString48());
+            otherVolumes.SetCategory(StringTable.GetString20());
 
             // For example, a system directory under "C:\" gives "C:". If there is no root, the
             // table's fallback is used.
@@ -129,22 +129,22 @@ ConvertTo-Json -Compress -Depth 4 -InputObject @{ disks = $d; parts = $p; rel = 
                     // For example, "D:\" becomes "D".
                     string root = drive.Name.TrimEnd(new[] { '\\', ':' });
 
-                    var normalizedDisk = new CleanupOptions();
-                    normalizedDisk.SetLabel(root + StringTable.GetString50());
-                    normalizedDisk.SetFolderPath(drive.VolumeLabel);
-                    normalizedDisk.SetFilter(drive.DriveFormat);
-                    normalizedDisk.SetMinimumSize(drive.TotalSize);
-                    normalizedDisk.SetMaximumFiles(drive.AvailableFreeSpace);
-                    normalizedDisk.SetIsActive((root + StringTable.GetString50()).Equals(systemRoot, StringComparison.OrdinalIgnoreCase));
+                    var volume = new CleanupOptions();
+                    volume.SetDriveLetter(root + StringTable.GetString50());
+                    volume.SetVolumeLabel(drive.VolumeLabel);
+                    volume.SetFileSystem(drive.DriveFormat);
+                    volume.SetTotalSize(drive.TotalSize);
+                    volume.SetFreeSpace(drive.AvailableFreeSpace);
+                    volume.SetIsSystem((root + StringTable.GetString50()).Equals(systemRoot, StringComparison.OrdinalIgnoreCase));
 
-                    var targetContainer = diskNumberById.TryGetValue(root, out string? physicalId)
-                        ? disks.FirstOrDefault(x => x.GetName() == physicalId)
+                    var targetContainer = diskNumberByLetter.TryGetValue(root, out string? diskNumber)
+                        ? disks.FirstOrDefault(x => x.GetId() == diskNumber)
                         : null;
 
                     // Volumes with no matching physical disk, including every volume when
                     // PowerShell failed, go under the catch-all entry.
-                    targetContainer ??= linkedVirtualDisk;
-                    targetContainer.GetOptions().Add(normalizedDisk);
+                    targetContainer ??= otherVolumes;
+                    targetContainer.GetVolumes().Add(volume);
                 }
                 catch
                 {
@@ -153,21 +153,21 @@ ConvertTo-Json -Compress -Depth 4 -InputObject @{ disks = $d; parts = $p; rel = 
             }
 
             // The catch-all entry is listed only when it holds at least one volume.
-            if (linkedVirtualDisk.GetOptions().Count > 0)
+            if (otherVolumes.GetVolumes().Count > 0)
             {
-                disks.Add(linkedVirtualDisk);
+                disks.Add(otherVolumes);
             }
 
             foreach (var disk in disks)
             {
                 // Volumes are sorted by ordinal comparison of their labels.
-                disk.GetOptions().Sort((x, y) => string.CompareOrdinal(x.GetLabel(), y.GetLabel()));
+                disk.GetVolumes().Sort((x, y) => string.CompareOrdinal(x.GetDriveLetter(), y.GetDriveLetter()));
             }
 
-            // Disks holding the active (system) volume come first, then the rest by name.
+            // Disks holding the active (system) volume come first, then the rest by id.
             return disks
-                .OrderByDescending(x => x.GetOptions().Any(f => f.GetIsActive()))
-                .ThenBy(x => x.GetName())
+                .OrderByDescending(x => x.GetVolumes().Any(f => f.GetIsSystem()))
+                .ThenBy(x => x.GetId())
                 .ToList();
         }
 

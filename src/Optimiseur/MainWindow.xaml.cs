@@ -666,21 +666,21 @@ public partial class MainWindow : Window
         var disks = await Task.Run(() => DiskInventory.GetDiskRecords());
 
         bool admin = Startup.IsAdmin();
-        int warn = disks.Count(d => d.GetComment() == StringTable.GetString413() || d.GetComment() == StringTable.GetString414());
+        int warn = disks.Count(d => d.GetHealth() == StringTable.GetString413() || d.GetHealth() == StringTable.GetString414());
         // A volume counts as full at 90 % used or more. The size > 0 test prevents a division by
         // zero on empty or unreadable volumes.
-        var fullVolumes = disks.SelectMany(d => d.GetOptions())
-            .Where(v => v.GetMinimumSize() > 0 && (double)(v.GetMinimumSize() - v.GetMaximumFiles()) / v.GetMinimumSize() >= 0.9)
+        var fullVolumes = disks.SelectMany(d => d.GetVolumes())
+            .Where(v => v.GetTotalSize() > 0 && (double)(v.GetTotalSize() - v.GetFreeSpace()) / v.GetTotalSize() >= 0.9)
             .ToList();
         DisksTitle.Text = warn > 0 ? StringTable.GetString454() : fullVolumes.Count > 0 ? StringTable.GetString453() : StringTable.GetString452();
 
-        // Disks whose name matches this string are left out of the count and get no health badge.
-        int known = disks.Count(d => d.GetName() != StringTable.GetString47());
+        // Disks whose id matches this string are left out of the count and get no health badge.
+        int known = disks.Count(d => d.GetId() != StringTable.GetString47());
         var notes = new List<string>
         {
             $"{known}{StringTable.GetString455()}{(known > 1 ? StringTable.GetString158() : StringTable.GetString20())}{StringTable.GetString456()}{(known > 1 ? StringTable.GetString158() : StringTable.GetString20())}{StringTable.GetString457()}{(known > 1 ? StringTable.GetString158() : StringTable.GetString20())}{StringTable.GetString131()}"
         };
-        if (fullVolumes.Count > 0) notes.Add(StringTable.GetString458() + string.Join(StringTable.GetString130(), fullVolumes.Select(v => v.GetLabel())) + StringTable.GetString459());
+        if (fullVolumes.Count > 0) notes.Add(StringTable.GetString458() + string.Join(StringTable.GetString130(), fullVolumes.Select(v => v.GetDriveLetter())) + StringTable.GetString459());
         if (!admin) notes.Add(StringTable.GetString460());
         DisksStatus.Text = string.Join(StringTable.GetString284(), notes);
 
@@ -693,9 +693,9 @@ public partial class MainWindow : Window
             var header = new DockPanel();
 
             // Health badge.
-            if (disk.GetName() != StringTable.GetString47())
+            if (disk.GetId() != StringTable.GetString47())
             {
-                var (label, back, fore) = disk.GetComment() switch
+                var (label, back, fore) = disk.GetHealth() switch
                 {
                     var h when h == StringTable.GetString461() => (StringTable.GetString462(), StringTable.GetString152(), StringTable.GetString152()),
                     var h when h == StringTable.GetString413() => (StringTable.GetString463(), StringTable.GetString215(), StringTable.GetString215()),
@@ -719,15 +719,15 @@ public partial class MainWindow : Window
             }
 
             var heads = new StackPanel();
-            heads.Children.Add(new TextBlock { Text = disk.GetSummary(), FontSize = 17, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis });
+            heads.Children.Add(new TextBlock { Text = disk.GetFriendlyName(), FontSize = 17, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis });
             var sub = new List<string>();
             if (!string.IsNullOrEmpty(disk.GetCategory())) sub.Add(disk.GetCategory());
             // A non-positive value is left out instead of being shown as a zero size.
-            if (disk.GetSortKey() > 0) sub.Add(Format.FormatBytes(disk.GetSortKey()));
-            if (disk.GetThreshold() != null) sub.Add($"{disk.GetThreshold()}{StringTable.GetString170()}");
-            if (disk.GetLimit() != null && disk.GetCategory().StartsWith(StringTable.GetString35())) sub.Add($"{StringTable.GetString467()}{disk.GetLimit()}{StringTable.GetString113()}");
-            // The quota is counted in hours and rendered with the uptime formatter.
-            if (disk.GetQuota() != null) sub.Add($"{Format.FormatUptime(TimeSpan.FromHours(disk.GetQuota().Value))}{StringTable.GetString468()}");
+            if (disk.GetSize() > 0) sub.Add(Format.FormatBytes(disk.GetSize()));
+            if (disk.GetTemperature() != null) sub.Add($"{disk.GetTemperature()}{StringTable.GetString170()}");
+            if (disk.GetWear() != null && disk.GetCategory().StartsWith(StringTable.GetString35())) sub.Add($"{StringTable.GetString467()}{disk.GetWear()}{StringTable.GetString113()}");
+            // Power-on hours are rendered with the uptime formatter.
+            if (disk.GetPowerOnHours() != null) sub.Add($"{Format.FormatUptime(TimeSpan.FromHours(disk.GetPowerOnHours().Value))}{StringTable.GetString468()}");
             if (sub.Count > 0) heads.Children.Add(new TextBlock { Text = string.Join(StringTable.GetString151(), sub), Style = (Style)FindResource(StringTable.GetString143()), Margin = new Thickness(0, 2, 0, 0) });
             header.Children.Add(heads);
 
@@ -736,17 +736,17 @@ public partial class MainWindow : Window
             if (disk.GetCategory() == StringTable.GetString37())
                 stack.Children.Add(new TextBlock { Text = StringTable.GetString469(), Style = (Style)FindResource(StringTable.GetString143()), Margin = new Thickness(0, 8, 0, 0) });
 
-            foreach (var v in disk.GetOptions())
+            foreach (var v in disk.GetVolumes())
             {
                 // The same used fraction as above, as a percentage, with 0 when the size is
                 // unknown.
-                double pct = v.GetMinimumSize() > 0 ? (double)(v.GetMinimumSize() - v.GetMaximumFiles()) / v.GetMinimumSize() * 100 : 0;
+                double pct = v.GetTotalSize() > 0 ? (double)(v.GetTotalSize() - v.GetFreeSpace()) / v.GetTotalSize() * 100 : 0;
                 var vol = new StackPanel { Margin = new Thickness(0, 16, 0, 0) };
                 var head2 = new DockPanel();
                 var pctText = new TextBlock { Text = $"{Math.Round(pct)}{StringTable.GetString113()}", FontWeight = FontWeights.SemiBold, FontSize = 15 };
                 DockPanel.SetDock(pctText, Dock.Right);
                 head2.Children.Add(pctText);
-                string line = $"{v.GetLabel()}{(string.IsNullOrWhiteSpace(v.GetFolderPath()) ? StringTable.GetString20() : $"{StringTable.GetString470()}{v.GetFolderPath()}")}{(v.GetIsActive() ? StringTable.GetString471() : StringTable.GetString20())}";
+                string line = $"{v.GetDriveLetter()}{(string.IsNullOrWhiteSpace(v.GetVolumeLabel()) ? StringTable.GetString20() : $"{StringTable.GetString470()}{v.GetVolumeLabel()}")}{(v.GetIsSystem() ? StringTable.GetString471() : StringTable.GetString20())}";
                 head2.Children.Add(new TextBlock { Text = line, FontSize = 15, FontWeight = FontWeights.Medium });
                 vol.Children.Add(head2);
 
@@ -755,10 +755,10 @@ public partial class MainWindow : Window
                 bar.Margin = new Thickness(0, 8, 0, 6);
                 bar.Foreground = Level(pct, 80, 90);
                 vol.Children.Add(bar);
-                vol.Children.Add(new TextBlock { Text = $"{Format.FormatBytes(v.GetMinimumSize() - v.GetMaximumFiles())}{StringTable.GetString117()}{Format.FormatBytes(v.GetMinimumSize())}{StringTable.GetString118()}{Format.FormatBytes(v.GetMaximumFiles())}{StringTable.GetString473()}{v.GetFilter()}{StringTable.GetString131()}", Style = (Style)FindResource(StringTable.GetString143()) });
+                vol.Children.Add(new TextBlock { Text = $"{Format.FormatBytes(v.GetTotalSize() - v.GetFreeSpace())}{StringTable.GetString117()}{Format.FormatBytes(v.GetTotalSize())}{StringTable.GetString118()}{Format.FormatBytes(v.GetFreeSpace())}{StringTable.GetString473()}{v.GetFileSystem()}{StringTable.GetString131()}", Style = (Style)FindResource(StringTable.GetString143()) });
 
                 // Suggest freeing space if the system volume is full.
-                if (v.GetIsActive() && pct >= 75)
+                if (v.GetIsSystem() && pct >= 75)
                 {
                     var act = new Button { Content = StringTable.GetString474(), Style = (Style)FindResource(StringTable.GetString193()), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 10, 0, 0) };
                     act.Click += (_, _) => ShowView(StringTable.GetString133());
