@@ -20,25 +20,25 @@ public class GameModeTests
     [Fact]
     public void OptimizeClosesForceClosableTargetsAndReportsTheOthers()
     {
-        var closable = GameModeManager.Targets.First(t => t.GetApplied());
-        var kept = GameModeManager.Targets.First(t => !t.GetApplied());
+        var closable = GameModeManager.Targets.First(t => t.GetForceKill());
+        var kept = GameModeManager.Targets.First(t => !t.GetForceKill());
         string dir = Directory.CreateTempSubdirectory("game").FullName;
-        using var first = StartAs(dir, closable.Key);
-        using var second = StartAs(dir, kept.Key);
+        using var first = StartAs(dir, closable.ProcessName);
+        using var second = StartAs(dir, kept.ProcessName);
         try
         {
             Thread.Sleep(200);
             var running = GameModeManager.GetRunningTargets();
             Assert.Contains(closable, running);
             Assert.Contains(kept, running);
-            Assert.True(closable.GetDelay() > 0);
+            Assert.True(closable.GetMemoryBytes() > 0);
 
             var report = GameModeManager.Optimize(new[] { closable, kept }, true);
 
             Assert.False(report.PlanSwitched);
             Assert.Equal(1, report.ClosedCount);
             Assert.True(report.FreedBytes > 0);
-            Assert.Equal(new[] { kept.Value }, report.StillRunning);
+            Assert.Equal(new[] { kept.DisplayName }, report.StillRunning);
             Assert.True(first.HasExited);
             Assert.False(second.HasExited);
             Assert.True(GameModeManager.LoadSettings().Active);

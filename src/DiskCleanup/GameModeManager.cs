@@ -38,20 +38,20 @@ public static class GameModeManager
     };
 
     [DllImport("powrprof.dll", EntryPoint = "PowerGetActiveScheme")]
-    private static extern uint PowerGetActiveScheme(nint p0, out nint p1);
+    private static extern uint PowerGetActiveScheme(nint userRootPowerKey, out nint activePolicyGuid);
 
     [DllImport("powrprof.dll", EntryPoint = "PowerSetActiveScheme")]
-    private static extern uint PowerSetActiveScheme(nint p0, ref Guid p1);
+    private static extern uint PowerSetActiveScheme(nint userRootPowerKey, ref Guid schemeGuid);
 
     [DllImport("kernel32.dll", EntryPoint = "LocalFree")]
-    private static extern nint LocalFree(nint p0);
+    private static extern nint LocalFree(nint memory);
 
-    private static OptimizationItem CreateTarget(string key, string value, string description, bool enabled, bool applied)
+    private static OptimizationItem CreateTarget(string processName, string displayName, string description, bool enabled, bool forceKill)
     {
-        var item = new OptimizationItem { Key = key, Value = value, Description = description };
+        var item = new OptimizationItem { ProcessName = processName, DisplayName = displayName, Description = description };
         item.SetEnabled(enabled);
-        // Applied marks a target that may be force-killed when it does not close on its own.
-        if (applied) item.SetApplied(true);
+        // ForceKill marks a target that may be force-killed when it does not close on its own.
+        if (forceKill) item.SetForceKill(true);
         return item;
     }
 
@@ -62,10 +62,10 @@ public static class GameModeManager
         catch { return new GameModeState(); }
     }
 
-    private static void SaveSettings(GameModeState c)
+    private static void SaveSettings(GameModeState state)
     {
         // Write failures are ignored, so gaming mode still works without persisted state.
-        try { Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!); File.WriteAllText(SettingsPath, System.Text.Json.JsonSerializer.Serialize(c)); }
+        try { Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!); File.WriteAllText(SettingsPath, System.Text.Json.JsonSerializer.Serialize(state)); }
         catch { /* no-op */ }
     }
 
@@ -85,9 +85,9 @@ public static class GameModeManager
         catch { return null; }
     }
 
-    private static bool SetActivePlan(Guid c)
+    private static bool SetActivePlan(Guid plan)
     {
-        try { return PowerSetActiveScheme(IntPtr.Zero, ref c) == 0; }
+        try { return PowerSetActiveScheme(IntPtr.Zero, ref plan) == 0; }
         catch { return false; }
     }
 
@@ -98,25 +98,25 @@ public static class GameModeManager
         {
             long ws = 0;
             var running = false;
-            foreach (var p in Process.GetProcessesByName(m.Key))
+            foreach (var p in Process.GetProcessesByName(m.ProcessName))
             {
                 running = true;
                 // A process that cannot be read still counts as running but adds no bytes.
                 try { ws += p.WorkingSet64; } catch { /* not accessible */ }
                 p.Dispose();
             }
-            // Several entries share a Value, so each Value is listed once, under the first running
-            // entry. SetDelay stores the summed working set of all processes with that name.
-            if (running && list.All(e => e.Value != m.Value)) { m.SetDelay(ws); list.Add(m); }
+            // Several entries share a DisplayName, so each is listed once, under the first running
+            // entry. SetMemoryBytes stores the summed working set of all processes with that name.
+            if (running && list.All(e => e.DisplayName != m.DisplayName)) { m.SetMemoryBytes(ws); list.Add(m); }
         }
         return list;
     }
 
-    public static OptimizationResult Optimize(IEnumerable<OptimizationItem> c, bool e)
+    public static OptimizationResult Optimize(IEnumerable<OptimizationItem> targets, bool switchPowerPlan)
     {
         var st = LoadSettings();
         var wasHighPerf = false;
-        if (e)
+        if (switchPowerPlan)
         {
             var cur = GetActivePlanGuid();
             if (cur is { } v && v != HighPerformanceGuid)
@@ -132,9 +132,9 @@ public static class GameModeManager
         var killed = 0;
         long mem = 0;
         var failed = new List<string>();
-        foreach (var m in c)
+        foreach (var m in targets)
         {
-            var procs = Process.GetProcessesByName(m.Key);
+            var procs = Process.GetProcessesByName(m.ProcessName);
             long ws = 0;
             foreach (var p in procs) { try { ws += p.WorkingSet64; if (p.MainWindowHandle != IntPtr.Zero) p.CloseMainWindow(); } catch { /* access denied */ } }
             // Gives each app time to close itself after CloseMainWindow before the second scan
@@ -142,16 +142,16 @@ public static class GameModeManager
             // stuck and get force-killed or reported as failed.
             Thread.Sleep(2500);
             var remaining = false;
-            foreach (var p in Process.GetProcessesByName(m.Key))
+            foreach (var p in Process.GetProcessesByName(m.ProcessName))
             {
-                // Force-kills the whole process tree only for items flagged as applied; any other
+                // Force-kills the whole process tree only for items flagged ForceKill; any other
                 // survivor is reported as still running instead.
-                try { if (m.GetApplied()) { p.Kill(true); p.WaitForExit(3000); } else remaining = true; }
+                try { if (m.GetForceKill()) { p.Kill(true); p.WaitForExit(3000); } else remaining = true; }
                 catch { remaining = true; }
                 finally { p.Dispose(); }
             }
             foreach (var p in procs) p.Dispose();
-            if (remaining) failed.Add(m.Value);
+            if (remaining) failed.Add(m.DisplayName);
             else { killed++; mem += ws; }
         }
         // The state is marked active even when the plan switch failed or was skipped, so a later
@@ -172,7 +172,7 @@ public static class GameModeManager
         return ok;
     }
 
-    public static bool ReadUserFlag()
+    public static bool ReadGameModeFlag()
     {
         try
         {
@@ -184,7 +184,7 @@ public static class GameModeManager
         catch { return true; }
     }
 
-    public static void WriteUserFlag()
+    public static void WriteGameModeFlag()
     {
         try
         {
@@ -194,7 +194,7 @@ public static class GameModeManager
         catch { /* no-op */ }
     }
 
-    public static bool? ReadMachineFlag()
+    public static bool? ReadGpuSchedulingFlag()
     {
         try
         {

@@ -1,21 +1,21 @@
 namespace DiskCleanup
 {
     /// <summary>
-    /// Key, Value and Description are fixed at creation. The enabled, applied and delay state can
-    /// change afterwards.
+    /// ProcessName, DisplayName and Description are fixed at creation. The enabled, force-kill and
+    /// memory state can change afterwards.
     /// </summary>
     public class OptimizationItem
     {
-        public required string Key
+        public required string ProcessName
         {
-            get { return _key; }
-            init { _key = value; }
+            get { return _processName; }
+            init { _processName = value; }
         }
 
-        public required string Value
+        public required string DisplayName
         {
-            get { return _value; }
-            init { _value = value; }
+            get { return _displayName; }
+            init { _displayName = value; }
         }
 
         public required string Description
@@ -34,34 +34,34 @@ namespace DiskCleanup
             _enabled = value;
         }
 
-        public bool GetApplied()
+        public bool GetForceKill()
         {
-            return _applied;
+            return _forceKill;
         }
 
-        public void SetApplied(bool value)
+        public void SetForceKill(bool value)
         {
-            _applied = value;
+            _forceKill = value;
         }
 
-        public long GetDelay()
+        public long GetMemoryBytes()
         {
-            return _delay;
+            return _memoryBytes;
         }
 
-        public void SetDelay(long value)
+        public void SetMemoryBytes(long value)
         {
-            _delay = value;
+            _memoryBytes = value;
         }
 
-        private readonly string _key;
-        private readonly string _value;
+        private readonly string _processName;
+        private readonly string _displayName;
         private readonly string _description;
         /// <summary>
         /// These start as false, false and 0 until they are set.
         /// </summary>
         bool _enabled;
-        bool _applied;
-        long _delay;
+        bool _forceKill;
+        long _memoryBytes;
     }
 }

@@ -783,7 +783,7 @@ public partial class MainWindow : Window
         var state = GameModeManager.LoadSettings();
         // Compares the active power plan with the high-performance plan, so the text reflects the
         // real system state rather than only this app's saved state.
-        bool our = GameModeManager.GetActivePlanGuid() == GameModeManager.HighPerformanceGuid;
+        bool highPerformance = GameModeManager.GetActivePlanGuid() == GameModeManager.HighPerformanceGuid;
 
         GameDot.Fill = state.Active ? Green : new SolidColorBrush((Color)ColorConverter.ConvertFromString(StringTable.GetString185()));
         GameTitle.Text = state.Active ? StringTable.GetString187() : StringTable.GetString186();
@@ -791,7 +791,7 @@ public partial class MainWindow : Window
         GameButton.Content = state.Active ? StringTable.GetString191() : StringTable.GetString190();
         GameButton.Style = (Style)FindResource(state.Active ? StringTable.GetString193() : StringTable.GetString192());
 
-        GamePowerText.Text = our ? StringTable.GetString195() : StringTable.GetString194();
+        GamePowerText.Text = highPerformance ? StringTable.GetString195() : StringTable.GetString194();
 
         // Background-process checkboxes.
         GameApps.Children.Clear();
@@ -821,14 +821,14 @@ public partial class MainWindow : Window
 
             var gain = new TextBlock
             {
-                Text = Format.FormatBytes(svc.GetDelay()),
+                Text = Format.FormatBytes(svc.GetMemoryBytes()),
                 FontWeight = FontWeights.SemiBold,
                 FontSize = 15,
                 Margin = new Thickness(16, 0, 0, 0),
             };
 
             var textStack = new StackPanel();
-            textStack.Children.Add(new TextBlock { Text = svc.Value, FontSize = 15, FontWeight = FontWeights.SemiBold });
+            textStack.Children.Add(new TextBlock { Text = svc.DisplayName, FontSize = 15, FontWeight = FontWeights.SemiBold });
             textStack.Children.Add(new TextBlock { Text = svc.Description, Style = (Style)FindResource(StringTable.GetString143()), Margin = new Thickness(0, 2, 0, 0) });
 
             var row = new DockPanel();
@@ -845,10 +845,10 @@ public partial class MainWindow : Window
 
         // Windows game mode (worth enabling if it is not already).
         GamePower.IsEnabled = !state.Active;
-        bool inGame = GameModeManager.ReadUserFlag();
-        WinGameText.Text = inGame ? StringTable.GetString199() : StringTable.GetString198();
-        WinGameButton.Visibility = inGame ? Visibility.Collapsed : Visibility.Visible;
-        bool? hags = GameModeManager.ReadMachineFlag();
+        bool gameModeOn = GameModeManager.ReadGameModeFlag();
+        WinGameText.Text = gameModeOn ? StringTable.GetString199() : StringTable.GetString198();
+        WinGameButton.Visibility = gameModeOn ? Visibility.Collapsed : Visibility.Visible;
+        bool? hags = GameModeManager.ReadGpuSchedulingFlag();
         // null means the flag could not be read and gets its own text, separate from on and off.
         HagsText.Text = hags == true
             ? StringTable.GetString200()
@@ -857,7 +857,7 @@ public partial class MainWindow : Window
 
     private void WinGame_Click(object sender, RoutedEventArgs e)
     {
-        GameModeManager.WriteUserFlag();
+        GameModeManager.WriteGameModeFlag();
         LoadGame();
     }
 
