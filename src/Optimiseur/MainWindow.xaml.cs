@@ -407,16 +407,15 @@ public partial class MainWindow : Window
             };
             if (!editable) stateCheck.ToolTip = StringTable.GetString156();
             // Each row's handler keeps its own entry, checkbox and label.
-            var item = it;
             stateCheck.Click += (_, _) =>
             {
                 // Click fires after the checkbox has already toggled, so IsChecked is the state
                 // being requested, not the previous one.
-                bool wasEnabled = stateCheck.IsChecked == true;
+                bool enable = stateCheck.IsChecked == true;
                 // Confirmation before disabling a high-impact entry.
-                if (!wasEnabled && item.GetIsBig())
+                if (!enable && it.GetIsBig())
                 {
-                    var confirm = MessageBox.Show(this, StringTable.GetString415() + item.Name + StringTable.GetString416(), StringTable.GetString417(),
+                    var confirm = MessageBox.Show(this, StringTable.GetString415() + it.Name + StringTable.GetString416(), StringTable.GetString417(),
                         MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
                     if (confirm != MessageBoxResult.Yes)
                     {
@@ -429,14 +428,14 @@ public partial class MainWindow : Window
 
                 // The label and summary change only when SetEnabled reports success. A failure
                 // flips the box back, so the UI never shows a state that was not applied.
-                if (Startup.SetEnabled(item, wasEnabled))
+                if (Startup.SetEnabled(it, enable))
                 {
-                    stateLabel.Text = wasEnabled ? StringTable.GetString154() : StringTable.GetString153();
+                    stateLabel.Text = enable ? StringTable.GetString154() : StringTable.GetString153();
                     UpdateStartupSummary(admin);
                 }
                 else
                 {
-                    stateCheck.IsChecked = !wasEnabled;
+                    stateCheck.IsChecked = !enable;
                     MessageBox.Show(this, StringTable.GetString418(), StringTable.GetString419(), MessageBoxButton.OK, MessageBoxImage.Information);
                 }
             };
@@ -940,7 +939,6 @@ public partial class MainWindow : Window
             };
             if (!editable) check.ToolTip = StringTable.GetString156();
 
-            var item = setting;
             check.Click += (_, _) =>
             {
                 // As with the startup toggles, IsChecked already holds the requested state when
@@ -948,7 +946,7 @@ public partial class MainWindow : Window
                 bool want = check.IsChecked == true;
                 try
                 {
-                    item.ApplyChange(want);
+                    setting.ApplyChange(want);
                     label.Text = want ? StringTable.GetString204() : StringTable.GetString203();
                 }
                 catch
